@@ -127,13 +127,14 @@ namespace Ellenex.Iolink
 							{
 								currentEvent.Instance = EventInstance.RESRVED;
 							}
+							// Bit 3 is the source: 0 for the device, 1 for the master.
 							if ((b & 0x08) != 0)
 							{
-								currentEvent.Source = EventSource.DEVICE;
+								currentEvent.Source = EventSource.MASTER;
 							}
 							else
 							{
-								currentEvent.Source = EventSource.MASTER;
+								currentEvent.Source = EventSource.DEVICE;
 							}
 	
 							// Type is bits 4 to 5 and mode bits 6 to 7; example 0xD4 gives mode 3,

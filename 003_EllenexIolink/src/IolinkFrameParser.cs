@@ -268,7 +268,7 @@ namespace Ellenex.Iolink
 					    else if (operateState == OperateState.OPERATE)
 					    {
 						    odLenCurent = _settings.ODLenOperate;
-						    pdOutLenCurrent = _settings.ODLenOperate;
+						    pdOutLenCurrent = _settings.PDOutLenOperate;
 						    pdInLenCurrent = _settings.PDInLenOperate;
 					    }
 					    else
