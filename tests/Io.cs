@@ -1,5 +1,8 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
+using System.Threading;
 using Ellenex.Iolink;
 
 namespace Ellenex.Tests
@@ -43,6 +46,16 @@ namespace Ellenex.Tests
         public static byte[] Read(int mc, int type, params byte[] device) => Frame(READ | mc, type, new byte[0], device);
 
         public static byte[] Write(int mc, int type, params byte[] master) => Frame(mc, type, master, new byte[0]);
+
+        /// <summary>
+        /// Waits up to five seconds for what other threads bring about.
+        /// </summary>
+        public static bool WaitUntil(Func<bool> condition)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition() && watch.ElapsedMilliseconds < 5000) Thread.Sleep(5);
+            return condition();
+        }
 
         public readonly IolinkParser Parser;
         public readonly IolinkDeviceInfo Info = new IolinkDeviceInfo();
