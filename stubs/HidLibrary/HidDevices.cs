@@ -11,7 +11,7 @@ namespace HidLibrary
 
         static HidDevices()
         {
-            PlugIn(new StandInDevice(0x483, 0x1803, "IOLA00001"));
+            PlugIn(new StandInAnalyzer("IOLA00001"));
         }
 
         /// <summary>
