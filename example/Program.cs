@@ -40,7 +40,8 @@ namespace Ellenex.Example
                 Download(com, File.ReadAllBytes(args[1]), (args.Length > 2) ? int.Parse(args[2]) : 0);
             }
 
-            Console.WriteLine("HID: {0} bytes sent, {1} bytes read", com.ComStatistics.BytesSent, com.ComStatistics.BytesRead);
+            Console.WriteLine("HID: {0} bytes sent, {1} bytes read, {2} bytes in the rx buffer", com.ComStatistics.BytesSent,
+                com.ComStatistics.BytesRead, com.ComStatistics.BytesRxBuffer);
             com.Disconnect();
             return 0;
         }

@@ -1,5 +1,6 @@
-// Stands in for a USB HID device: it takes the reports the host writes and sends input reports
-// back. Tests plug such devices in and out through HidDevices.
+// Part of the stand-in for the HidLibrary package: it stands in for a USB HID device, which takes
+// the reports the host writes and sends input reports back. Tests plug such devices in and out
+// through HidDevices.
 using System;
 using System.Collections.Generic;
 
