@@ -1,8 +1,8 @@
 // Part of the stand-in for the HidLibrary package: it stands in for the IO-Link analyzer, the USB
-// device behind it. It reads the requests with the
-// project's Protocol and answers as the analyzer does, from its firmware or from its bootloader.
-// While capture is active, it sends the frames listed in the file named by ANALYZER_FRAMES (a
-// line a frame: the status bits, then the frame's bytes, in hex, separated by spaces).
+// device behind it. It reads the requests with the project's Protocol and answers as the analyzer
+// does, from its firmware or from its bootloader. While capture is active, it sends the frames
+// listed in the file named by ANALYZER_FRAMES (a line a frame: the status bits, then the frame's
+// bytes, in hex, separated by spaces).
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
