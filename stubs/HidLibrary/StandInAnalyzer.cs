@@ -105,7 +105,7 @@ namespace HidLibrary
                     _image.Write(request, 5, request.Length - 5);
                     break;
                 case MessageType.DOWNLOAD_FINISHED:
-                    BuildNr = (_image.Length >= 32) ? BinaryPrimitives.ReadUInt32LittleEndian(Image.AsSpan(28)) : 0;
+                    BuildNr = (_image.Length >= 32) ? BinaryPrimitives.ReadUInt32LittleEndian(_image.GetBuffer().AsSpan(28)) : 0;
                     break;
                 default:
                     SendError(ERROR_UNKNOWN_MESSAGE);
@@ -131,8 +131,10 @@ namespace HidLibrary
         {
             byte[] label = Encoding.ASCII.GetBytes(RunsBootloader ? BOOTLOADER_LABEL : FIRMWARE_LABEL);
             byte[] serial = Encoding.ASCII.GetBytes(SerialNumber);
+            byte[] buildNr = new byte[4];
+            BinaryPrimitives.WriteUInt32LittleEndian(buildNr, (uint)BuildNr);
             var data = new List<byte> { FIRMWARE_MAJOR, FIRMWARE_MINOR, FIRMWARE_BUILD, 0 };
-            data.AddRange(BitConverter.GetBytes((uint)BuildNr));
+            data.AddRange(buildNr);
             data.AddRange(new byte[] { (byte)(RunsBootloader ? 1 : 0), 0, 1, (byte)label.Length });
             data.AddRange(label);
             data.Add((byte)serial.Length);
@@ -173,8 +175,9 @@ namespace HidLibrary
                     return;
                 }
                 int[] fields = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Select(f => Convert.ToInt32(f, 16)).ToArray();
-                uint timestamp = (uint)(watch.ElapsedTicks * 1000000 / Stopwatch.Frequency);
-                var data = new List<byte>(BitConverter.GetBytes(timestamp)) { (byte)fields[0], (byte)(fields[0] >> 8) };
+                byte[] timestamp = new byte[4];
+                BinaryPrimitives.WriteUInt32LittleEndian(timestamp, (uint)(watch.ElapsedTicks * 1000000 / Stopwatch.Frequency));
+                var data = new List<byte>(timestamp) { (byte)fields[0], (byte)(fields[0] >> 8) };
                 data.AddRange(fields.Skip(1).Select(b => (byte)b));
                 SendMessage(MessageType.RAW_FRAME, data.ToArray());
             }
