@@ -63,6 +63,7 @@ namespace Ellenex.Tests
             var downloader = new Downloader(Com);
             Assert.Equal(4711, downloader.GetBuildNrOfImage(Image(0x08004000, 0x08000000, 4711, 32)));
             Assert.Equal(0, downloader.GetBuildNrOfImage(Image(0x08000000, 0x08004000, 4711, 32)));
+            Assert.Equal(2147483649, downloader.GetBuildNrOfImage(Image(0x08004000, 0x08000000, 0x80000001, 32)));
         }
     }
 }

@@ -194,13 +194,13 @@ namespace Ellenex.IolinkAnalyzer
         
         public static long ParseUint32(byte[] buf, int index)
         {
-            int value;
+            long value;
 
             value = 0;
             value += buf[index];
             value += buf[index + 1] << 8;
             value += buf[index + 2] << 16;
-            value += buf[index + 3] << 24;
+            value += (long)buf[index + 3] << 24;
             return value;
         }
         #endregion
