@@ -135,6 +135,7 @@ namespace Ellenex.Tests
             Assert.True(Com.Connect());
             Assert.True(Com.ConnectBootloader());
             Assert.Equal(StandInAnalyzer.BOOTLOADER_LABEL, Info().FirmwareLabel);
+            Assert.Equal(StandInAnalyzer.ERROR_WRONG_MODE, Com.StartCapture(1000));
             Assert.Equal(0, Com.ResetCommand(1000));
             Assert.Equal(StandInAnalyzer.FIRMWARE_LABEL, Info().FirmwareLabel);
             Assert.Equal(0, Com.StartBootloader(1000));

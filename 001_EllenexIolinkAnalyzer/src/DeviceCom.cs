@@ -176,6 +176,11 @@ namespace Ellenex.IolinkAnalyzer
 #endif
                     result = -1;
                 }
+                // 0 on a confirmation, the error code on an error message
+                else
+                {
+                    result = _lastErrorCode;
+                }
 
                 _msgTranferInProgress = false;
             }

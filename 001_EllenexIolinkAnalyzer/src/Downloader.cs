@@ -78,6 +78,7 @@ namespace Ellenex.IolinkAnalyzer
                 if (!info.CanDownloadFirmware)
                 {
                     Debug.WriteLine("Connected to {0}, but it is not able to download", info.FirmwareLabel);
+                    result = -1;
                 }
             }
 
@@ -188,6 +189,12 @@ namespace Ellenex.IolinkAnalyzer
                 {
                     Complete(true);
                 }
+            }
+
+            // a failed package fails the download, even when the finish request was confirmed
+            if (error == true && result == 0)
+            {
+                result = -1;
             }
             return result;
         }

@@ -183,10 +183,13 @@ namespace Ellenex.IolinkAnalyzer
             if (result)
             {
                 DeviceInfo devInfo;
-                // The return value is ignored. On a timeout devInfo is null and the label and
-                // version checks below are skipped, so the connection is reported as successful
-                // without any check.
-                GetDeviceInfo(out devInfo, 1000);
+                // On a timeout devInfo is null and the label and version checks below are skipped;
+                // when the label is to be checked, the link is closed and false returned.
+                if (!GetDeviceInfo(out devInfo, 1000) && comDeviceDescriptor != null && comDeviceDescriptor.MatchFirmwareLabel)
+                {
+                    Disconnect();
+                    result = false;
+                }
 
                 if (comDeviceDescriptor != null && devInfo != null)
                 {
@@ -241,7 +244,11 @@ namespace Ellenex.IolinkAnalyzer
             if (result)
             {
                 DeviceInfo devInfo;
-                GetDeviceInfo(out devInfo, 1000);
+                if (!GetDeviceInfo(out devInfo, 1000) && comDeviceDescriptor != null && comDeviceDescriptor.MatchBootloaderFirmwareLabel)
+                {
+                    Disconnect();
+                    result = false;
+                }
 
                 if (comDeviceDescriptor != null && devInfo != null)
                 {
@@ -275,8 +282,7 @@ namespace Ellenex.IolinkAnalyzer
                             }
                             else
                             {
-                                // This path does not call Disconnect before throwing, unlike the
-                                // label-mismatch path above.
+                                Disconnect();
                                 throw new Exception(string.Format("Could not get device info"));
                             }
                         }
@@ -284,8 +290,8 @@ namespace Ellenex.IolinkAnalyzer
                     
                 }
             }
-            // True means only that the first HID connect worked. When the device info times out or
-            // the descriptor is null, no label is checked.
+            // When the descriptor is null or MatchBootloaderFirmwareLabel is off, no label is
+            // checked.
             return result;
         }
         //-------------------------------------------------------------------------
