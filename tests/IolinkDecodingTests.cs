@@ -120,6 +120,14 @@ namespace Ellenex.Tests
             Assert.Equal((2u, 4u, 2u), (frame.OnRequestDataLen, frame.ProcessDataOutLen, frame.ProcessDataInLen));
             Assert.True(frame.IsMasterChecksumCorrect && frame.IsDeviceChecksumCorrect);
 
+            // An 8-bit PD in descriptor gives 1 byte; operate code 5 with 1 byte in gives 2.
+            io.Parser.RestartParsing();
+            foreach (var (address, value) in new[] { (3, 0x1B), (5, 0x08), (6, 0x00) })
+                io.Feed(Read(PAGE | address, 0, (byte)value));
+            io.Feed(Write(PAGE, 0, 0x99));
+            frame = io.Feed(Frame(READ, 2, new byte[0], new byte[] { 1, 2, 3 }));
+            Assert.Equal((2u, 0u, 1u), (frame.OnRequestDataLen, frame.ProcessDataOutLen, frame.ProcessDataInLen));
+
             // RestartParsing goes back to the configured lengths: 1 on-request, 2 in, 0 out.
             io.Parser.RestartParsing();
             Assert.Equal(OperateState.STARTUP, io.Parser.OperateState);

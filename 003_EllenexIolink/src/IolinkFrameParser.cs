@@ -145,6 +145,8 @@ namespace Ellenex.Iolink
 			Frame frame = null;
 
 			RestartParsing();
+			// No frame of an earlier call is handed out again when this one holds no bytes.
+			currentFrame = null;
 
 			for (int i = startIndex; i < startIndex + nrOfBytes; i++)
 			{

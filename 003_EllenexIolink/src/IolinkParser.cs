@@ -332,14 +332,14 @@ namespace Ellenex.Iolink
         private int calcPdLenOfOd(byte od)
         {
             int len;
-            // Bit 7 clear: length is in bits (bits 4..0); 0 gives 0 bytes, 1..7 give 1 byte, 8..31
+            // Bit 7 clear: length is in bits (bits 4..0); 0 gives 0 bytes, 1..8 give 1 byte, 9..31
             // give 2 bytes.
             if ((od & 0x80) == 0)
             {
                 var code = od & 0x1F;
                 if (code == 0)
                     len = 0;
-                else if (code <= 7)
+                else if (code <= 8)
                     len = 1;
                 else
                     len = 2;
