@@ -162,8 +162,10 @@ namespace Ellenex.HidTerminal
         {
             bool success = false;
 
-            // The previous reference is dropped before the search. If nothing matches, _device
-            // stays null and Open returns false.
+            // A device still open is closed and its poll thread stopped, and the reference is
+            // dropped before the search. If nothing matches, _device stays null and Open returns
+            // false.
+            this.Close();
             this._device = null;
 
             if (devInfo == null)
@@ -274,7 +276,7 @@ namespace Ellenex.HidTerminal
                 {
                     lock (this._inQueueLock)
                     {
-                        if (this._inQueue.Count > 0)
+                        if (this._inQueue.Count > 0 && i < count)
                         {
                             buffer[offset + i] = this._inQueue.Dequeue();
                             i++;
