@@ -126,10 +126,10 @@ namespace Ellenex.HidTerminal
             /// Retrieve serial number and generate List.
             if (foundHidDevices != null)
             {
-                foreach (var devInfo in foundHidDevices)
+                foreach (var thisDev in foundHidDevices)
                 {
                     byte[] serialNumberBytes;
-                    devInfo.ReadSerialNumber(out serialNumberBytes);
+                    thisDev.ReadSerialNumber(out serialNumberBytes);
 
                     HidTerminalDeviceSelector newDeviceInfo = new HidTerminalDeviceSelector(this._vendorId, this._deviceId, serialNumberBytes);
 

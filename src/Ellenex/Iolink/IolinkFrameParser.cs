@@ -60,7 +60,7 @@ namespace Ellenex.Iolink
 		// process data length is only known after reading the first frame after the startup frame.
 		int pdInLenCurrent;
 		int pdOutLenCurrent;
-		int odLenCurent;
+		int odLenCurrent;
 		IolinkFrameParserSettings _settings = new IolinkFrameParserSettings();
 
 		#endregion
@@ -251,7 +251,7 @@ namespace Ellenex.Iolink
 					    // TYPE_0 frames always carry one on-request byte and no process data.
 					    pdOutLenCurrent = 0;
 					    pdInLenCurrent = 0;
-					    odLenCurent = 1;
+					    odLenCurrent = 1;
 				    }
 				    else if (currentFrame.MSequenceType == MSequenceType.TYPE_1)
 				    {
@@ -263,13 +263,13 @@ namespace Ellenex.Iolink
 					    }
 					    else if (operateState == OperateState.PRE_OPERATE)
 					    {
-						    odLenCurent = _settings.ODLenPreOperate;
+						    odLenCurrent = _settings.ODLenPreOperate;
 						    pdOutLenCurrent = 0;
 						    pdInLenCurrent = 0;
 					    }
 					    else if (operateState == OperateState.OPERATE)
 					    {
-						    odLenCurent = _settings.ODLenOperate;
+						    odLenCurrent = _settings.ODLenOperate;
 						    pdOutLenCurrent = _settings.PDOutLenOperate;
 						    pdInLenCurrent = _settings.PDInLenOperate;
 					    }
@@ -282,7 +282,7 @@ namespace Ellenex.Iolink
 				    {
 					    if (operateState == OperateState.OPERATE || operateState == OperateState.FALLBACK)
 					    {
-						    odLenCurent = _settings.ODLenOperate;
+						    odLenCurrent = _settings.ODLenOperate;
 						    pdOutLenCurrent = _settings.PDOutLenOperate;
 						    pdInLenCurrent = _settings.PDInLenOperate;
 					    }
@@ -302,7 +302,7 @@ namespace Ellenex.Iolink
 				    {
 					    parseState = ParseState.PD_OUT;
 				    }
-				    else if (odLenCurent > 0)
+				    else if (odLenCurrent > 0)
 				    {
 					    if (currentFrame.AccessType == AccessType.ACCESS_READ)
 					    {
@@ -358,9 +358,9 @@ namespace Ellenex.Iolink
 
 				    odPtr++;
 
-				    if (odPtr >= odLenCurent)
+				    if (odPtr >= odLenCurrent)
 				    {
-					    currentFrame.OnRequestDataLen = (uint)odLenCurent;
+					    currentFrame.OnRequestDataLen = (uint)odLenCurrent;
 					    if (pdInLenCurrent > 0)
 					    {
 						    parseState = ParseState.PD_IN;
@@ -376,9 +376,9 @@ namespace Ellenex.Iolink
 				    currentFrame.RawBytes[rawDataPtr++] = b;
 				    currentFrame.OnRequestData[odPtr] = b;
 				    odPtr++;
-				    if (odPtr >= odLenCurent)
+				    if (odPtr >= odLenCurrent)
 				    {
-					    currentFrame.OnRequestDataLen  = (uint)odLenCurent;
+					    currentFrame.OnRequestDataLen  = (uint)odLenCurrent;
                         currentFrame.MasterChecksumCalculated = calcChecksum(currentFrame.RawBytes, 0, rawDataPtr, true);
 
 					    if (pdInLenCurrent > 0)
@@ -437,7 +437,7 @@ namespace Ellenex.Iolink
 
 					if (currentFrame.AccessType == AccessType.ACCESS_WRITE)
 					{
-						length += (uint)odLenCurent;
+						length += (uint)odLenCurrent;
 					}
 
 					currentFrame.DeviceChecksumCalculated = calcChecksum(currentFrame.RawBytes, length, rawDataPtr - length, false);

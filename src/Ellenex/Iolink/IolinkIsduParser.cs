@@ -68,8 +68,8 @@ namespace Ellenex.Iolink
                 byte data = frame.OnRequestData[i];
                 // The first and last on-request byte of the frame decide whether the parser may go
                 // back to IDLE or must skip the rest of the frame.
-                bool startOperateState = (i == 0) ? true : false;
-                bool endOperateState = (i == frame.OnRequestDataLen - 1) ? true : false;
+                bool isFirstByte = (i == 0) ? true : false;
+                bool isLastByte = (i == frame.OnRequestDataLen - 1) ? true : false;
 
                 // Frames outside the ISDU channel are skipped entirely, so they never disturb the
                 // state of an ISDU that is still in progress.
@@ -77,7 +77,7 @@ namespace Ellenex.Iolink
                 {
                     // A frame at address 0x10 always starts a new ISDU at its first byte, dropping
                     // any partial one.
-                    if ((frame.Address == 0x10) && (startOperateState == true))
+                    if ((frame.Address == 0x10) && (isFirstByte == true))
                     {
                         state = parserState.IDLE;
                     }
@@ -104,7 +104,7 @@ namespace Ellenex.Iolink
                                 currentIsdu.Type = Isdu.IsduType.IDLE;
                                 currentIsdu.IService = Isdu.Iservice.NO_SERVICE;
                                 isduComplete = true;
-                                if (endOperateState==true)
+                                if (isLastByte==true)
                                 {
                                     state = parserState.IDLE;
                                 } else
@@ -119,7 +119,7 @@ namespace Ellenex.Iolink
                                 currentIsdu.Type = Isdu.IsduType.BUSY;
                                 currentIsdu.IService = Isdu.Iservice.NO_SERVICE;
                                 isduComplete = true;
-                                if (endOperateState == true)
+                                if (isLastByte == true)
                                 {
                                     state = parserState.IDLE;
                                 }
@@ -132,16 +132,16 @@ namespace Ellenex.Iolink
                                 // The upper nibble selects the service and the lower nibble is the
                                 // total length. A nibble of 1 means the real length follows in the
                                 // next byte.
-                                byte isduLengthMasc = (byte)(data & 0x0F);
+                                byte isduLengthNibble = (byte)(data & 0x0F);
                                 currentIsdu.IService = Isdu.GetIServiceFromValue(data >> 4);
                                 currentIsdu.Type = Isdu.GetIsduType(currentIsdu.IService);
-                                if (isduLengthMasc == 0x01)
+                                if (isduLengthNibble == 0x01)
                                 {
                                     state = parserState.EXT_LEN;
                                 }
                                 else
                                 {
-                                    currentIsdu.IsduLength = isduLengthMasc;
+                                    currentIsdu.IsduLength = isduLengthNibble;
                                     // Responses carry no index. A positive read response goes
                                     // straight to data, a positive write response goes to the
                                     // checksum, and a negative response goes to its two error-code
@@ -297,7 +297,7 @@ namespace Ellenex.Iolink
                                 isduComplete = true;
                                 // Ending exactly at the frame's last byte returns to IDLE.
                                 // Otherwise the remaining bytes of this frame are ignored.
-                                if (endOperateState == true)
+                                if (isLastByte == true)
                                 {
                                     state = parserState.IDLE;
                                 } else
@@ -313,7 +313,7 @@ namespace Ellenex.Iolink
                         case parserState.WAIT_FOR_END_OF_FRAME:
                             // Only the frame's last byte releases this state. A new ISDU can
                             // therefore start only with the next frame.
-                            if (endOperateState == true)
+                            if (isLastByte == true)
                             {
                                 state = parserState.IDLE;
                             }

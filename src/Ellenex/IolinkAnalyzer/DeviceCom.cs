@@ -50,7 +50,7 @@ namespace Ellenex.IolinkAnalyzer
         AutoResetEvent _comThreadStartedWait = new AutoResetEvent(false);
         AutoResetEvent _confirmWait = new AutoResetEvent(false);
         AutoResetEvent _answerWait = new AutoResetEvent(false);
-        bool _msgTranferInProgress = false;
+        bool _msgTransferInProgress = false;
 
         int _lastErrorCode = 0;
         HidTerminalCore _hidTerminal;
@@ -140,7 +140,7 @@ namespace Ellenex.IolinkAnalyzer
             int result = 0;
 
             // no other transfer is active
-            if (_msgTranferInProgress == false)
+            if (_msgTransferInProgress == false)
             {
                 Debug.WriteLine("TX {0:X2}", msg.Payload[0]);
                 _confirmWait.Reset();
@@ -158,12 +158,12 @@ namespace Ellenex.IolinkAnalyzer
         {
             int result = 0;
             // no other transfer is active
-            if (_msgTranferInProgress == false)
+            if (_msgTransferInProgress == false)
             {
 #if DEBUG
                 Debug.WriteLine("TX_C {0:X2} {1:X2} {2:X2}", msg.Payload[0], msg.Payload[1], msg.Payload[2]);
 #endif
-                _msgTranferInProgress = true;
+                _msgTransferInProgress = true;
                 _confirmWait.Reset();
                 _hidTerminal.Write(msg.Payload);
 
@@ -182,7 +182,7 @@ namespace Ellenex.IolinkAnalyzer
                     result = _lastErrorCode;
                 }
 
-                _msgTranferInProgress = false;
+                _msgTransferInProgress = false;
             }
             // transfer interleaved
             else
