@@ -10,11 +10,11 @@ namespace Ellenex.Iolink
 
         public ActivatedEvents(byte b)
         {
-            activatedEvents[0] = ((b & 1) != 0) ? true : false;
-            activatedEvents[1] = ((b & 2) != 0) ? true : false;
-            activatedEvents[2] = ((b & 4) != 0) ? true : false;
-            activatedEvents[3] = ((b & 8) != 0) ? true : false;
-            activatedEvents[4] = ((b & 16) != 0) ? true : false;
+            activatedEvents[0] = ((b & 1) != 0);
+            activatedEvents[1] = ((b & 2) != 0);
+            activatedEvents[2] = ((b & 4) != 0);
+            activatedEvents[3] = ((b & 8) != 0);
+            activatedEvents[4] = ((b & 16) != 0);
         }
 
         /// <summary>

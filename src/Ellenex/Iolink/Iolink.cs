@@ -148,7 +148,7 @@ namespace Ellenex.Iolink
                 }
                 else
                 {
-                    byteSize = 2; ;
+                    byteSize = 2;
                 }
 
                 bitSize = size;

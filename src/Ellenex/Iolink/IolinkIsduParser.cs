@@ -68,8 +68,8 @@ namespace Ellenex.Iolink
                 byte data = frame.OnRequestData[i];
                 // The first and last on-request byte of the frame decide whether the parser may go
                 // back to IDLE or must skip the rest of the frame.
-                bool isFirstByte = (i == 0) ? true : false;
-                bool isLastByte = (i == frame.OnRequestDataLen - 1) ? true : false;
+                bool isFirstByte = (i == 0);
+                bool isLastByte = (i == frame.OnRequestDataLen - 1);
 
                 // Frames outside the ISDU channel are skipped entirely, so they never disturb the
                 // state of an ISDU that is still in progress.

@@ -109,8 +109,7 @@ namespace Ellenex.Iolink
 
         public Frame ParseRawFrame(IolinkRawFrame rawFrame)
         {
-            Frame frame = null;
-            frame = _frameParser.ParseRawFrame(rawFrame);
+            Frame frame = _frameParser.ParseRawFrame(rawFrame);
 
             // frame parsing successful?
             if (frame != null)

@@ -56,17 +56,17 @@ namespace Ellenex.Iolink
             curByteIndex += 1; // first, skip first byte (type)
 
             // timestamp, 4B
-            timestampUs += (Int32)bytes[curByteIndex++];
+            timestampUs += bytes[curByteIndex++];
             // Little-endian; e.g. bytes 10 27 00 00 give 0x2710 = 10000 us.
-            timestampUs += (Int32)bytes[curByteIndex++] << 8;
-            timestampUs += (Int32)bytes[curByteIndex++] << 16;
+            timestampUs += bytes[curByteIndex++] << 8;
+            timestampUs += bytes[curByteIndex++] << 16;
             // Top byte is cast to long so values over 0x7FFFFFFF do not go negative.
             timestampUs += (long)bytes[curByteIndex++] << 24;
             Timestamp = new IolinkFrameTimestamp(timestampUs);
 
             // status bits
-            statusBits += (Int32)bytes[curByteIndex++];
-            statusBits += (Int32)bytes[curByteIndex++] << 8;
+            statusBits += bytes[curByteIndex++];
+            statusBits += bytes[curByteIndex++] << 8;
             StatusBits = statusBits;
 
             // raw data frame

@@ -161,7 +161,7 @@ namespace Ellenex.IolinkAnalyzer
                 // update status
                 if (DownloadProgressUpdate != null)
                 {
-                    double status = ((double)package / (double)packageCnt) * 1000.0;
+                    double status = ((double)package / packageCnt) * 1000.0;
                     DownloadProgressUpdate((int)status);
                 }
             }
@@ -201,9 +201,7 @@ namespace Ellenex.IolinkAnalyzer
         
         public static long ParseUint32(byte[] buf, int index)
         {
-            long value;
-
-            value = 0;
+            long value = 0;
             value += buf[index];
             value += buf[index + 1] << 8;
             value += buf[index + 2] << 16;

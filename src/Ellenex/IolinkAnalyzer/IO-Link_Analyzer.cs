@@ -367,11 +367,7 @@ namespace Ellenex.IolinkAnalyzer
             int result;
             SetModeMessage setModeMsg = new SetModeMessage(SetMode.SET_MODE_ACTIVE);
 
-            {
-                result = _deviceCom.SendMsgWithConfirm(new ProtocolRawMessage(setModeMsg.CompileMessage()), timeout);
-                
-            }
-
+            result = _deviceCom.SendMsgWithConfirm(new ProtocolRawMessage(setModeMsg.CompileMessage()), timeout);
             return result;
         }
 
@@ -439,10 +435,7 @@ namespace Ellenex.IolinkAnalyzer
             int result;
             SetModeMessage setModeMsg = new SetModeMessage(SetMode.SET_MODE_PASSIVE);
 
-            {
-                result = _deviceCom.SendMsgWithConfirm(new ProtocolRawMessage(setModeMsg.CompileMessage()), timeout);
-            }
-
+            result = _deviceCom.SendMsgWithConfirm(new ProtocolRawMessage(setModeMsg.CompileMessage()), timeout);
             return result;
         }
 
