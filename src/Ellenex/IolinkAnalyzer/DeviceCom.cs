@@ -1,3 +1,4 @@
+using Ellenex.Iolink.AnalyzerProtocol;
 using Ellenex.Iolink.Protocol;
 using Ellenex.HidTerminal;
 using System;
@@ -262,14 +263,14 @@ namespace Ellenex.IolinkAnalyzer
                 {
                     // handle special messages
                     // confirmation of "set register request"
-                    if (msg.PayloadLen > 0 && msg.Payload[0] == 254)
+                    if (msg.PayloadLen > 0 && msg.Payload[0] == (byte)MessageType.CONFIRMATION)
                     {
                         _lastErrorCode = 0;
                         Debug.WriteLine("RX_C");
                         _confirmWait.Set();
                     }
                     // error message
-                    else if (msg.PayloadLen > 0 && msg.Payload[0] == 255)
+                    else if (msg.PayloadLen > 0 && msg.Payload[0] == (byte)MessageType.ERROR)
                     {
                         _lastErrorCode = msg.Payload[1] + (msg.Payload[2] * 256);
                         Debug.WriteLine("RX_E {0,-4}", _lastErrorCode);

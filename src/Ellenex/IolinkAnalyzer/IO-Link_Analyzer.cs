@@ -479,9 +479,9 @@ namespace Ellenex.IolinkAnalyzer
         {
             if (message != null)
             {
-                // The first payload byte selects the message kind: 0x10 raw frame, 0x70 state
-                // report, 0x20 device info; any other value is dropped without notice.
-                if (message.Payload[0] == 0x10)
+                // The first payload byte selects the message kind; any other value is dropped
+                // without notice.
+                if (message.Payload[0] == (byte)MessageType.RAW_FRAME)
                 {
                     // Raw frames shorter than 8 payload bytes are discarded before an
                     // IolinkRawFrame is built, so listeners only ever see frames of at least that
@@ -495,7 +495,7 @@ namespace Ellenex.IolinkAnalyzer
                         }
                     }
                 }
-                else if (message.Payload[0] == 0x70)
+                else if (message.Payload[0] == (byte)MessageType.STATE_REPORT)
                 {
 
                     StateReportMessage msg = new StateReportMessage(message.Payload);
@@ -505,7 +505,7 @@ namespace Ellenex.IolinkAnalyzer
                     }
 
                 }
-                else if (message.Payload[0] == 0x20)
+                else if (message.Payload[0] == (byte)MessageType.DEVICE_INFO)
                 {
                     DeviceInfoMessage msg = new DeviceInfoMessage(message.Payload);
                     Debug.WriteLine("device info received: " + msg.DeviceInfo.SerialNumberString + " " + msg.DeviceInfo.PostResult + " " + msg.DeviceInfo.HardwareVersion);
