@@ -198,15 +198,13 @@ namespace Ellenex.Iolink
 
         public IolinkTransfer ParseTransferFrame(Frame frame)
         {
-            var transfer = _transferParser.ParseFrame(frame);
-            return transfer;
+            return _transferParser.ParseFrame(frame);
         }
 
 
         public IolinkTransfer ParseTransferIsdu(Isdu isdu)
         {
-            var transfer = _transferParser.ParseIsdu(isdu);
-            return transfer;
+            return _transferParser.ParseIsdu(isdu);
         }
 
 

@@ -64,9 +64,8 @@ namespace Ellenex.Iolink
         public string FramesString
         {
             get
-            {                
-                    var text = string.Format("{0} ({1})", FramesDisplayed, FramesReceived);                    
-                    return text;
+            {
+                return string.Format("{0} ({1})", FramesDisplayed, FramesReceived);
             }
         }
 

@@ -131,8 +131,7 @@ namespace Ellenex.Iolink
         {
             get
             {
-                String info = "";
-                return info;
+                return "";
             }
         }
 
